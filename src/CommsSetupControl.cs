@@ -133,8 +133,8 @@ namespace Valmebex.SerialComms
 
 
         /// <summary>
-        /// Builds the shared port list once. Every number from 1 to 99 becomes an item; the first
-        /// has ID "1" and display "COM1:".
+        /// Builds the shared port list once. Each number from 1 to 99 whose port opens becomes an
+        /// item; COM1 has ID "1" and display "COM1:".
         /// </summary>
         static CommsSetupControl()
         {
@@ -149,6 +149,8 @@ namespace Valmebex.SerialComms
                         IntPtr pHandle = Win32API.CreateFile(strPort,
                             (GenericRights.GENERIC_READ | GenericRights.GENERIC_WRITE),
                             (ShareMode)0, CreationDisposition.OPEN_EXISTING, FileAttributes.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+
+                        if (!Win32API.IsValidHandle(pHandle)) continue;
 
                         Win32API.CloseHandle(pHandle);
 
@@ -171,8 +173,8 @@ namespace Valmebex.SerialComms
 			{
 				m_Loading           = true;
 				InitializeComponent();
-				VisibleControlFlags = eValidFlags;
-				ValidControlFlags   = eVisibleFlags;
+				ValidControlFlags   = eValidFlags;
+				VisibleControlFlags = eVisibleFlags;
 				this.SerialPortSettings = a_objSerialPortSettings;
 
 				SetupControls();
@@ -196,8 +198,8 @@ namespace Valmebex.SerialComms
 			try
 			{
 				m_Loading = true;
-				VisibleControlFlags = eValidFlags;
-				ValidControlFlags = eVisibleFlags;
+				ValidControlFlags = eValidFlags;
+				VisibleControlFlags = eVisibleFlags;
 				this.SerialPortSettings = a_objSerialPortSettings;
 
 				SetupControls();

@@ -473,8 +473,8 @@ namespace Valmebex.SerialComms
 		/// <summary>Abort any blocking operation - implemented by Read method only</summary>
 		public			void		Abort							()
 		{
-			// Nothing in this class clears the flag. After Abort, every later Read ends with
-			// SCUserCancelException, and the response-matching ReadString loop does not start.
+			// The Read that reports the cancel with SCUserCancelException clears the flag, so
+			// only the read under way, or else the next one, is cancelled.
 			m_bCancelFlag			= true;
 		}
 		public			ModemStatusFlags GetCommModemStatus			()
@@ -607,8 +607,9 @@ namespace Valmebex.SerialComms
 			return GetConnectionString(m_objSerialPortSettings);
 		}
 		/// <summary>
-		/// Format is COM{port}:{baud},{parity},{bits},{stop}[,flags]. Baud and data bits use
-		/// ToString. A parity or stop value outside the switches leaves that field empty.
+		/// Format is COM{port}:{baud},{parity},{bits},{stop}[,flags]. Baud is the rate's number,
+		/// as SetConnectionString reads it. A parity or stop value outside the switches leaves that
+		/// field empty.
 		/// </summary>
 		public static	string		GetConnectionString			(SerialPortSettings objSerialPortSettings)
 		{
@@ -646,7 +647,7 @@ namespace Valmebex.SerialComms
 					strFlowControl		+= "x";
 
 				strConnectionString			= string.Format("COM{0}:{1},{2},{3},{4}{5}", objSerialPortSettings.Port.ToString(),
-					objSerialPortSettings.BaudRate.ToString(), 
+					Convert.ToInt32(objSerialPortSettings.BaudRate).ToString(), 
 					strParity, 
 					objSerialPortSettings.DataBits.ToString(),
 					strStopBits,
@@ -771,7 +772,7 @@ namespace Valmebex.SerialComms
                                                                                 new CharMap(0x1D, 0xE6),
                                                                                 new CharMap(0x1E, 0xDF),
                                                                                 new CharMap(0x1F, 0xC9),
-                                                                                new CharMap(0x40, 0xB3),
+                                                                                new CharMap(0x40, 0xA1),
                                                                                 new CharMap(0x5B, 0xC4),
                                                                                 new CharMap(0x5C, 0xD6),
                                                                                 new CharMap(0x5D, 0xD1),
@@ -1150,7 +1151,8 @@ namespace Valmebex.SerialComms
 				// Abort. A failed or zero-byte read just polls again.
 				if (UseOverlappedIO)
 				{
-					bSuccess					= ReadFileOverlapped(bByte.Length, ref bByte, ref iTotalBytesRead);
+					bSuccess					= ReadFileOverlapped(bByte.Length, ref bByte, ref lRead)
+						&& (lRead == 1);
 				}
 				else
 				{
@@ -1335,6 +1337,7 @@ namespace Valmebex.SerialComms
 					// Check for cancel flag
 					if (this.Cancelled)
 					{
+						m_bCancelFlag				= false;
 						throw new SCUserCancelException();
 					}
 
@@ -1493,8 +1496,8 @@ namespace Valmebex.SerialComms
 				}
 			}
 
-			// Checked after the loop, so a match read just as the timer expires still throws.
-			if (tfTimeout.TimeoutReached) throw new SCTimeoutException();
+			// Throws only when no line matched, so a match read after the timer expired is returned.
+			if ((iLength == 0) && tfTimeout.TimeoutReached) throw new SCTimeoutException();
 			
 			return strResult;
 		}
@@ -1503,13 +1506,30 @@ namespace Valmebex.SerialComms
 	
 
 		#region Persistance
+		/// <summary>
+		/// Saves the settings as their connection string under HKEY_CURRENT_USER\RegistryPath.
+		/// </summary>
 		public void StoreSettings()
 		{
+			using (Microsoft.Win32.RegistryKey objKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath))
+			{
+				objKey.SetValue(REGISTRY_VALUE_NAME, GetConnectionString());
+			}
 		}
 
+		/// <summary>
+		/// Reads back what StoreSettings saved; where nothing was stored the settings stay as they are.
+		/// </summary>
 		public void RetrieveSettings()
 		{
+			using (Microsoft.Win32.RegistryKey objKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegistryPath))
+			{
+				string	strConnectionString		= (objKey != null) ? objKey.GetValue(REGISTRY_VALUE_NAME) as string : null;
+				if (strConnectionString != null) SetConnectionString(strConnectionString);
+			}
 		}
+
+		private const	string		REGISTRY_VALUE_NAME			= "ConnectionString";
 		#endregion
 	}
 }
