@@ -385,12 +385,7 @@ namespace Valmebex.SerialComms
 								bConnected	= true;
 							}
 						}
-						else
-						{
-							m_hCommDev					= IntPtr.Zero;
-						}				
-						FireCommEvent(ConnectEvent, new SerialCommsEventArgs(this));
-						bConnected						= true;
+						if (bConnected) FireCommEvent(ConnectEvent, new SerialCommsEventArgs(this));
 					}
 					else	
 					{

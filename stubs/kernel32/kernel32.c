@@ -5,6 +5,9 @@
  *
  * Ports: "\\.\COMn" and "COMn:" open $COMPORT_DIR/COMn when COMPORT_DIR is set, else
  * /dev/ttyS<n-1>. A handle is the descriptor plus one, so it is never 0.
+ *
+ * A pty stands in for a port: it keeps the rate and stop bits, but neither parity nor data bits
+ * other than 8, so GetCommState reads those back as none and 8.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -235,7 +238,16 @@ BOOL SetCommState(HANDLE h, DCB *dcb)
 	if (dcb->XonChar)						tio.c_cc[VSTART] = dcb->XonChar;
 	if (dcb->XoffChar)						tio.c_cc[VSTOP] = dcb->XoffChar;
 
-	if (tcsetattr(h - 1, TCSANOW, &tio)) return fail(errno);
+	/* A pty (no modem lines) refuses with EINVAL a change of parity or data bits alone: no error
+	   while it holds all the rest */
+	if (tcsetattr(h - 1, TCSANOW, &tio))
+	{
+		int				error = errno, lines;
+		struct termios	held;
+		if (error != EINVAL || ioctl(h - 1, TIOCMGET, &lines) == 0 || tcgetattr(h - 1, &held)
+			|| ((held.c_cflag ^ tio.c_cflag) & ~(CSIZE | PARENB | PARODD | CMSPAR)) || held.c_iflag != tio.c_iflag)
+			return fail(error);
+	}
 	port->dcb = *dcb;
 	set_line(h, &port->rts, TIOCM_RTS, (dcb->Flags & F_RTS_CONTROL) != 0);
 	set_line(h, &port->dtr, TIOCM_DTR, (dcb->Flags & F_DTR_CONTROL) != 0);

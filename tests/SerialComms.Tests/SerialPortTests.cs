@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Valmebex.SerialComms;
@@ -46,9 +47,32 @@ public class SerialPortTests
 			Assert.False(objPort.IsConnected);
 			Assert.Equal(1, iConnects);
 			Assert.Equal(1, iDisconnects);
+			// Again with the same settings: the pty refuses only the parity and data bits it cannot keep
+			Assert.True(objPort.Connect() && objPort.IsConnected);
+			objPort.Disconnect();
 
 			SerialCommsException	objError	= Assert.Throws<SerialCommsException>(() => objPort.Connect(null, 9, null));
 			Assert.Equal("Connection to the serial port failed.", objError.Message);
+		}
+	}
+
+	[Fact]
+	public void FailedSetUpReturnsFalseAndReleasesThePort()
+	{
+		string	strFile	= m_objPair.Folder + "/COM7";
+		File.WriteAllText(strFile, "");
+		try
+		{
+			using (SerialPort objPort = new SerialPort())
+			{
+				Assert.False(objPort.Connect(null, 7));
+				Assert.False(objPort.IsConnected);
+				Assert.False(objPort.Connect(null, 7));
+			}
+		}
+		finally
+		{
+			File.Delete(strFile);
 		}
 	}
 
