@@ -579,7 +579,7 @@ namespace Valmebex.SerialComms
 			else if ((VisibleControlFlags & ControlFlags.BaudRate) == ControlFlags.BaudRate)
 				sizeAdjustment = cboBaudRate.Bottom;
 
-			sizeAdjustment = sizeAdjustment + cboPort.Top - this.Top;
+			sizeAdjustment = sizeAdjustment + cboPort.Top;
 			this.Height = sizeAdjustment;
 		}
     }

@@ -67,6 +67,7 @@ namespace Valmebex.SerialComms
 	public enum ErrorFlags
 	{
 		RXOverrun				= 0x0001,
+		Overrun					= 0x0002,
 		RXParity				= 0x0004,
 		RXFraming				= 0x0008,
 		Break					= 0x0010,

@@ -68,17 +68,17 @@ namespace Valmebex.SerialComms
 			m_objDiagnostics.Load				+= new EventHandler(DiagnosticsForm_Load);
 		}
 		/// <summary>
-		/// Set before CleanUp so OutputDiagnostics writes nothing while the disconnect events fire
-		/// during finalisation.
+		/// Runs on the finaliser thread, so it only closes the port handle and leaves the cursor,
+		/// the events and the diagnostics form alone.
 		/// </summary>
 		~SerialPort()
 		{
 			m_bFinallising						= true;		
-			CleanUp();
+			if (IsConnected) Win32API.CloseHandle(m_hCommDev);
 		}
 		/// <summary>
-		/// CleanUp can also run from the finaliser and from the owner's Closing. Disconnect checks
-		/// IsConnected, so repeat calls skip the closed handle.
+		/// CleanUp can also run from the owner's Closing. Disconnect checks IsConnected, so repeat
+		/// calls skip the closed handle.
 		/// </summary>
 		public void		Dispose()
 		{
@@ -396,7 +396,7 @@ namespace Valmebex.SerialComms
 				}
 				catch (Exception e)
 				{
-					m_hCommDev					= IntPtr.Zero;
+					bConnected					= false;
 					throw e;
 				}
 				finally 
@@ -970,7 +970,7 @@ namespace Valmebex.SerialComms
 				{
 					strError	= "A parallel device signaled that it is out of paper.";
 				}
-				else if ((eError & ErrorFlags.RXOverrun) == ErrorFlags.RXOverrun)
+				else if ((eError & ErrorFlags.Overrun) == ErrorFlags.Overrun)
 				{
 					throw new SCCharacterBufferOverrunBreakException();
 				}
@@ -1179,7 +1179,8 @@ namespace Valmebex.SerialComms
 				{
 
 					// Check for errors
-					HandleCommError(Win32API.GetLastError());
+					SerialAPI.ClearCommError(GetHandle(), ref iErrorFlags, ref ComStat);
+					HandleCommError(iErrorFlags);
 
 					// Wait
 					if (iTotalBytesRead == 0)
@@ -1241,7 +1242,9 @@ namespace Valmebex.SerialComms
 			else
 			{
 				// Check for errors
-				HandleCommError(Win32API.GetLastError());
+				int		iErrorFlags		= 0;
+				SerialAPI.ClearCommError(GetHandle(), ref iErrorFlags, ref ComStat);
+				HandleCommError(iErrorFlags);
 			}
 					
 			return bBuffer;
@@ -1383,21 +1386,28 @@ namespace Valmebex.SerialComms
 			BinaryData					= false;	//Accept as strings
 
 			byte[]		data			= null;
-			if (a_blnAllBytes)
+			try
 			{
-				data					= this.Read(null, iMaxLength);
-			}
-			else
-			{
-				// Each char of IncomingStringTerminator is a separate terminator. An empty
-				// terminator passes an empty array, which falls through to reading only what is
-				// already queued unless ReadUntilTermination is set.
-				char[]				chArray	= new char[this.IncomingStringTerminator.Length];
-				for(int i = 0 ; i < this.IncomingStringTerminator.Length; i++)
+				if (a_blnAllBytes)
 				{
-					chArray[i]			= this.IncomingStringTerminator[i];
+					data					= this.Read(null, iMaxLength);
 				}
-				data					= this.Read(chArray, iMaxLength);
+				else
+				{
+					// Each char of IncomingStringTerminator is a separate terminator. An empty
+					// terminator passes an empty array, which falls through to reading only what is
+					// already queued unless ReadUntilTermination is set.
+					char[]				chArray	= new char[this.IncomingStringTerminator.Length];
+					for(int i = 0 ; i < this.IncomingStringTerminator.Length; i++)
+					{
+						chArray[i]			= this.IncomingStringTerminator[i];
+					}
+					data					= this.Read(chArray, iMaxLength);
+				}
+			}
+			finally
+			{
+				BinaryData				= bOldBinaryDataValue;	//Restore
 			}
 
 			string	result				= "";
@@ -1406,8 +1416,6 @@ namespace Valmebex.SerialComms
 			{
 				result					+= Convert.ToChar(trav);
 			}
-
-			BinaryData					= bOldBinaryDataValue;	//Restore
 
 			if (result.StartsWith ("\n"))
 			{

@@ -95,6 +95,7 @@ public class CommsSetupControlTests
 			Assert.All(arOthers, s => Assert.False(Find<Control>(objPanel, s).Enabled));
 			Assert.All(arOthers, s => Assert.True(Find<Control>(objPanel, s).Visible));
 
+			objPanel.Top	= 100;
 			objPanel.Initialise(m_objSettings, ControlFlags.Everything, ControlFlags.BaudRate);
 			Assert.True(Find<Control>(objPanel, "cboParity").Enabled);
 			Assert.All(arOthers, s => Assert.False(Find<Control>(objPanel, s).Visible));

@@ -169,10 +169,12 @@ public class SerialPortTests
 		using (SerialPort objPort = PortPair.Open(5))
 		using (SerialPort objDevice = PortPair.Open(6))
 		{
+			objPort.BinaryData	= true;
 			Task<string>	objRead	= Task.Run(() => objPort.ReadString());
 			Thread.Sleep(300);
 			objPort.Abort();
 			Assert.Throws<SCUserCancelException>(() => objRead.GetAwaiter().GetResult());
+			Assert.True(objPort.BinaryData);
 
 			objDevice.SendString("OK\r");
 			Assert.Equal("OK", objPort.ReadString());
