@@ -106,8 +106,8 @@ namespace Valmebex.SerialComms
 			// Output to diagnostics
 			if (OutputConsoleText)
 			{
-				string	b	= "";
-				string	t	= "";
+				string	strLog			= "";
+				string	strDescription	= "";
 
 				// Binary mode logs each byte as hex, adding the name for control bytes or the char
 				// below 128. 0x41 0x42 gives "0x41 ('A'), 0x42 ('B'), ". Zero and bytes of 128 and
@@ -115,42 +115,42 @@ namespace Valmebex.SerialComms
 				for (int i = 0; i < e.Buffer.Length; i++)
 				{
 					byte byValue = e.Buffer[i];
-					string s = "0x" + string.Format("{0:X2}", byValue);
+					string strHex = "0x" + string.Format("{0:X2}", byValue);
 					if (BinaryData)
 					{
-						b += s;
+						strLog += strHex;
 						
 						if (byValue > 0)
 						{
 							if (byValue < 0x20)
 							{
-								b += string.Format(" ({0})", ((ASCIIControlChar) byValue).ToString());
+								strLog += string.Format(" ({0})", ((ASCIIControlChar) byValue).ToString());
 							}
 							else if (byValue < 128)
 							{
-								b += string.Format(" ('{0}')", Convert.ToChar(byValue));
+								strLog += string.Format(" ('{0}')", Convert.ToChar(byValue));
 							}
 						}
 						
 						if ((byValue == EndOfText) || 
 							(byValue == EndOfTransmission))
 						{
-							b += "\r\n";
+							strLog += "\r\n";
 						}
 						else
 						{
-							b += ", ";
+							strLog += ", ";
 						}
 					}
 					else
 					{
 						if (byValue < 0x20)
 						{
-							b = b + "{" + ((ASCIIControlChar) byValue).ToString() + "}";
+							strLog = strLog + "{" + ((ASCIIControlChar) byValue).ToString() + "}";
 						}
 						else
 						{
-							b = b + Convert.ToChar(byValue);
+							strLog = strLog + Convert.ToChar(byValue);
 						}
 						
 						// The per-direction buffers persist across events, so a terminator split
@@ -161,7 +161,7 @@ namespace Valmebex.SerialComms
 							m_strSendBuffer = m_strSendBuffer + (char) e.Buffer[i];	
 							if ((OutgoingStringTerminator != "") && (m_strSendBuffer.EndsWith(OutgoingStringTerminator)))
 							{
-								b += "\r\n";
+								strLog += "\r\n";
 								m_strSendBuffer = "";
 							}
 						}
@@ -170,7 +170,7 @@ namespace Valmebex.SerialComms
 							m_strReceivedBuffer = m_strReceivedBuffer + (char) e.Buffer[i];
 							if ((IncomingStringTerminator != "") && (m_strReceivedBuffer.EndsWith(IncomingStringTerminator)))
 							{
-								b += "\r\n";
+								strLog += "\r\n";
 								m_strReceivedBuffer = "";
 							}
 						}
@@ -179,18 +179,18 @@ namespace Valmebex.SerialComms
 							m_strDuplexBuffer = m_strDuplexBuffer + (char) e.Buffer[i];
 							if ((OutgoingStringTerminator != "") && (m_strDuplexBuffer.EndsWith(OutgoingStringTerminator)))
 							{
-								b += "\r\n";
+								strLog += "\r\n";
 								m_strDuplexBuffer = "";
 							}
 						}
 						else
 						{
-							t = t + (char) e.Buffer[i];
-							if (t.EndsWith(IncomingStringTerminator)) b += "\r\n";
+							strDescription = strDescription + (char) e.Buffer[i];
+							if (strDescription.EndsWith(IncomingStringTerminator)) strLog += "\r\n";
 						}
 					}
 				}
-				OutputDiagnostics(b, e.CommsEventType);
+				OutputDiagnostics(strLog, e.CommsEventType);
 			}
 		}
 		private void	OnEventCompleted(object sender, SerialCommsEventArgs e)
@@ -418,7 +418,7 @@ namespace Valmebex.SerialComms
 			// while the handle is still open, before DTR drops and the handle closes.
 			if (IsConnected)
 			{
-				Cursor	c				= Cursor.Current;
+				Cursor	curCursor		= Cursor.Current;
 				Cursor.Current			= Cursors.WaitCursor;
 				try
 				{
@@ -440,7 +440,7 @@ namespace Valmebex.SerialComms
 				}
 				finally
 				{
-					Cursor.Current			= c;
+					Cursor.Current			= curCursor;
 				}
 			}
 			// Zeroed even when not connected, so IsConnected is always false afterwards.
@@ -1121,7 +1121,7 @@ namespace Valmebex.SerialComms
 			byte[]		bByte			= new byte[1]{0};
 			byte[]		bBuffer			= new byte[iMaxLength];
 			
-			string		strAdapter		= "";
+			string		strReceived		= "";
 			int			lRead			= 0;
 			
 			iTotalBytesRead				= 0;
@@ -1167,9 +1167,9 @@ namespace Valmebex.SerialComms
 						iTotalLegalCharsRead						= iTotalLegalCharsRead + 1;
 
 					// Early find of terminators
-					strAdapter											= strAdapter + (char) bByte[0];
+					strReceived											= strReceived + (char) bByte[0];
 					
-					iResult												= strAdapter.IndexOfAny(TerminationChars);
+					iResult												= strReceived.IndexOfAny(TerminationChars);
 					if (iResult >= 0)
 					{		
 						bBreakOut										= true;
@@ -1412,9 +1412,9 @@ namespace Valmebex.SerialComms
 
 			string	result				= "";
 			if (data != null)
-			foreach(byte trav in data)
+			foreach(byte bValue in data)
 			{
-				result					+= Convert.ToChar(trav);
+				result					+= Convert.ToChar(bValue);
 			}
 
 			if (result.StartsWith ("\n"))
