@@ -148,7 +148,7 @@ namespace Valmebex.SerialComms
 
                         IntPtr pHandle = Win32API.CreateFile(strPort,
                             (GenericRights.GENERIC_READ | GenericRights.GENERIC_WRITE),
-                            (ShareMode)0, CreationDisposition.OPEN_EXISTING, FileAttributes.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+                            ShareMode.None, CreationDisposition.OPEN_EXISTING, FileAttributes.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
 
                         if (!Win32API.IsValidHandle(pHandle)) continue;
 

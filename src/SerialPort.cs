@@ -577,8 +577,8 @@ namespace Valmebex.SerialComms
 				dcbDevice.InXonXoffCheckingEnabled		= ((m_objSerialPortSettings.FlowControl & FlowControl.XONXOFF) == 0)?false:true;		
 				dcbDevice.OutXonXoffCheckingEnabled		= dcbDevice.InXonXoffCheckingEnabled;
 				dcbDevice.TXContinueOnXoff				= false;
-				dcbDevice.XonChar						= (byte) 17;  //DC1
-				dcbDevice.XoffChar						= (byte) 19;  //DC3
+				dcbDevice.XonChar						= (byte) ASCIIControlChar.DC1;
+				dcbDevice.XoffChar						= (byte) ASCIIControlChar.DC3;
 				// With the 4096-byte input queue, XOFF is sent when fewer than 100 bytes are free
 				// (over 3996 queued), and XON when 100 or fewer remain queued.
 				dcbDevice.XonLim						= 100;
@@ -1027,11 +1027,11 @@ namespace Valmebex.SerialComms
 		private string m_strDuplexBuffer = "";
 
 		//escape char and termination char constants
-		public char StartOfHeading					= (Char) 1; //CTRL A
+		public char StartOfHeading					= (char) ASCIIControlChar.SOH; //CTRL A
 		
-		public char EndOfTransmission				= (Char) 4; //CTRL D
-		public char StartOfText						= (Char) 2; //CTRL B
-		public char EndOfText						= (Char) 3; //CTRL C
+		public char EndOfTransmission				= (char) ASCIIControlChar.EOT; //CTRL D
+		public char StartOfText						= (char) ASCIIControlChar.STX; //CTRL B
+		public char EndOfText						= (char) ASCIIControlChar.ETX; //CTRL C
 		
 		public string OutgoingStringTerminator		= "";
 		public string IncomingStringTerminator		= string.Format("{0}", '\r');
