@@ -109,8 +109,7 @@ namespace Valmebex.SerialComms
 		/// </summary>
 		public static bool ClearCommError( IntPtr hFile, ref Int32 nErrors ) 
 		{
-			COMSTAT oCOMSTAT;
-			oCOMSTAT = new COMSTAT();
+			COMSTAT oCOMSTAT = new COMSTAT();
 			return ClearCommError( hFile, ref nErrors, ref oCOMSTAT ) ;
 		}
 		

@@ -41,7 +41,7 @@ namespace Valmebex.SerialComms
 		#endregion
 
 		#region Constructor / Destructor
-		public			SerialPort() : this((Form) null)
+		public			SerialPort() : this(null)
 		{
 			;
 		}
@@ -306,7 +306,7 @@ namespace Valmebex.SerialComms
 		/// </summary>
 		public virtual	bool		Connect							()
 		{
-			return Connect((IWin32Window) null);
+			return Connect(null);
 		}
 		public virtual	bool		Connect							(IWin32Window owner)
 		{
@@ -451,8 +451,7 @@ namespace Valmebex.SerialComms
 		{
 			// Returns false when not connected. ClearCommError after the purge resets error flags
 			// latched by the driver, and the value is discarded.
-			bool bSuccess;
-			bSuccess = false;
+			bool bSuccess = false;
 			if(IsConnected)
 			{
 				bSuccess = SerialAPI.PurgeComm(this.GetHandle(), PurgeFunctionFlags.TXAbort |
@@ -569,12 +568,12 @@ namespace Valmebex.SerialComms
 
 				#region Flow control char
 				// Without RTS/CTS, RTS is held on. The same rule applies to DTR below.
-				dcbDevice.OutCTSFlowCheckingEnabled		= ((m_objSerialPortSettings.FlowControl & FlowControl.RTSCTS) == 0)?false:true;
+				dcbDevice.OutCTSFlowCheckingEnabled		= (m_objSerialPortSettings.FlowControl & FlowControl.RTSCTS) != 0;
 				dcbDevice.RTSControl					= (dcbDevice.OutCTSFlowCheckingEnabled)?RTSFlowControl.RTSHardwareFlowControl:RTSFlowControl.Enable;
-				dcbDevice.OutDSRFlowCheckingEnabled		= ((m_objSerialPortSettings.FlowControl & FlowControl.DTRDSR) == 0)?false:true;
+				dcbDevice.OutDSRFlowCheckingEnabled		= (m_objSerialPortSettings.FlowControl & FlowControl.DTRDSR) != 0;
 				dcbDevice.DTRControl					= (dcbDevice.OutDSRFlowCheckingEnabled)?DTRFlowControl.HandshakeFlowControl:DTRFlowControl.Enable;
 				dcbDevice.DSRSensitivity				= false;
-				dcbDevice.InXonXoffCheckingEnabled		= ((m_objSerialPortSettings.FlowControl & FlowControl.XONXOFF) == 0)?false:true;		
+				dcbDevice.InXonXoffCheckingEnabled		= (m_objSerialPortSettings.FlowControl & FlowControl.XONXOFF) != 0;		
 				dcbDevice.OutXonXoffCheckingEnabled		= dcbDevice.InXonXoffCheckingEnabled;
 				dcbDevice.TXContinueOnXoff				= false;
 				dcbDevice.XonChar						= (byte) ASCIIControlChar.DC1;
@@ -1068,7 +1067,7 @@ namespace Valmebex.SerialComms
 		}
 		public			bool		SendChar					(byte b)
 		{			
-			byte[] 	temp			= new byte[]{b};
+			byte[] 	arBuffer		= new byte[]{b};
 			string	strTerminator	= OutgoingStringTerminator;
 			bool	bSuccess		= false;
 
@@ -1077,7 +1076,7 @@ namespace Valmebex.SerialComms
 				// Emptied only for this single-byte send and restored in finally, even when Send
 				// throws.
 				OutgoingStringTerminator				= "";
-				bSuccess								= Send(temp);
+				bSuccess								= Send(arBuffer);
 			}
 			catch (Exception e)
 			{
@@ -1094,14 +1093,14 @@ namespace Valmebex.SerialComms
 		{
 			// Each char must be U+00FF or below, or Convert.ToByte throws. No charset conversion
 			// is applied here.
-			byte[]	temp			= new byte[strBuffer.Length];
+			byte[]	arBuffer		= new byte[strBuffer.Length];
 
-			for (int i = 0; i < temp.Length; i++)
+			for (int i = 0; i < arBuffer.Length; i++)
 			{ 
-				temp[i]					= Convert.ToByte(strBuffer[i]);
+				arBuffer[i]				= Convert.ToByte(strBuffer[i]);
 			}
 
-			return Send(temp);
+			return Send(arBuffer);
 		}
 		/// <summary>
 		/// Only bytes below 0x20 are dropped in text mode; 0x7F and 0x80–0xFF are kept.
